@@ -52,7 +52,7 @@ namespace QuareVo
                 if (e.KeyCode == Keys.Escape) { Close(); }
             };
             ShowInTaskbar = false;
-            LoadRules();
+            entries.AddRange(LoadRules());
             BuildInterface();
             ApplyFilter();
         }
@@ -64,8 +64,9 @@ namespace QuareVo
             SendMessage(Handle, 0xA1, 0x2, 0);
         }
 
-        private void LoadRules()
+        internal static List<SoltanorRuleEntry> LoadRules()
         {
+            List<SoltanorRuleEntry> entries = new List<SoltanorRuleEntry>();
             using (Stream input = Assembly.GetExecutingAssembly().GetManifestResourceStream("SoltanorRules.json"))
             {
                 if (input == null)
@@ -97,6 +98,7 @@ namespace QuareVo
                     }
                 }
             }
+            return entries;
         }
 
         private void BuildInterface()

@@ -596,6 +596,7 @@ namespace QuareVo
         public bool ForceUpdate;
         public string DownloadUrl = "";
         public string Changelog = "";
+        public string Sha256 = "";
     }
 
     internal static class OnlineUpdate
@@ -643,7 +644,7 @@ namespace QuareVo
             return 0;
         }
 
-        private static UpdateInfo TryFetchUpdateInfo()
+        internal static UpdateInfo TryFetchUpdateInfo()
         {
             if (string.IsNullOrWhiteSpace(LauncherInfo.UpdateInfoUrl))
             {
@@ -668,7 +669,8 @@ namespace QuareVo
                     MinimumVersion = GetString(data, "minimumVersion", ""),
                     ForceUpdate = GetBool(data, "forceUpdate", false),
                     DownloadUrl = GetString(data, "downloadUrl", ""),
-                    Changelog = GetString(data, "changelog", "")
+                    Changelog = GetString(data, "changelog", ""),
+                    Sha256 = GetString(data, "sha256", "")
                 };
             }
             catch
@@ -725,7 +727,7 @@ namespace QuareVo
             }
         }
 
-        private static void OpenDownloadUrl(string url)
+        internal static void OpenDownloadUrl(string url)
         {
             if (string.IsNullOrWhiteSpace(url))
             {

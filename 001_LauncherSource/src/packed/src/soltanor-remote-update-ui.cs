@@ -315,7 +315,7 @@ namespace QuareVo {
         string appDir = AppDomain.CurrentDomain.BaseDirectory;
         string[] payload = new string[] {
           "SOLTANOR-UPDATE-EXE-1", Path.GetFullPath(verifiedPath), release.Sha256,
-          Path.GetFullPath(appDir), "TallaZo.exe", Process.GetCurrentProcess().Id
+          Path.GetFullPath(appDir), "SOLTANORLauncher.exe", Process.GetCurrentProcess().Id
             .ToString(CultureInfo.InvariantCulture)
         };
         File.WriteAllLines(request, payload, Encoding.UTF8);
