@@ -104,13 +104,17 @@ namespace QuareVo
             return button;
         }
 
+        protected override void OnPaintBackground(PaintEventArgs e)
+        {
+            using (LinearGradientBrush background = new LinearGradientBrush(ClientRectangle, Color.FromArgb(12, 17, 36), Color.FromArgb(30, 24, 64), 35F))
+                e.Graphics.FillRectangle(background, ClientRectangle);
+        }
+
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (LinearGradientBrush background = new LinearGradientBrush(ClientRectangle, Color.FromArgb(12, 17, 36), Color.FromArgb(30, 24, 64), 35F))
-                g.FillRectangle(background, ClientRectangle);
             using (SolidBrush header = new SolidBrush(Color.FromArgb(19, 30, 59)))
                 g.FillRectangle(header, 0, 0, ClientSize.Width, 84);
             using (SolidBrush line = new SolidBrush(accent))
