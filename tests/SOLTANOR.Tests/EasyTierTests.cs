@@ -48,6 +48,27 @@ namespace SOLTANOR.Tests
             Assert.DoesNotContain("不可连接", result);
         }
 
+        [Fact]
+        public void MissingCoreOrContentServerEndInARepairMessage()
+        {
+            string core = Path.Combine(Store.AppDirectory, "network", "easytier-core.exe");
+            LauncherConfig saved = Store.LoadConfig();
+            File.Move(core, core + ".moved");
+            try
+            {
+                var bootstrap = (Dictionary<string, object>)Store.ParseJson("{" + Network + Peers + "}");
+                Assert.Contains("缺少 EasyTier 组网组件", Assert.Throws<InvalidOperationException>(() =>
+                    SoltanorEasyTier.ConnectForAuthenticatedPlayer("127.0.0.1:1", bootstrap, null)).Message);
+                Store.SaveConfig(new LauncherConfig { ApiBaseUrl = saved.ApiBaseUrl });
+                Assert.Contains("未配置 contentBaseUrl", Assert.Throws<InvalidOperationException>(() => SoltanorEasyTier.ProbePublicPeerLatencies()).Message);
+            }
+            finally
+            {
+                File.Move(core + ".moved", core);
+                Store.SaveConfig(saved);
+            }
+        }
+
         private const string Network = "\"networkName\":\"soltanor_test_net\",\"networkSecret\":\"abcdefghijkl\"";
         private const string Peers = ",\"peers\":[\"tcp://127.0.0.1:1\"]";
         private const string XiAn = ",\"routePolicy\":{\"mode\":\"xian_relay\",\"peer\":\"udp://203.0.113.10:56791\",\"requiredNextHop\":\"SOLTANOR-XIAN-RELAY\",\"targetIpv4\":\"10.144.144.1\",\"disableP2p\":true";
