@@ -95,6 +95,32 @@ namespace QuareVo {
             };
             return header;
         }
+        // 注册协议、白名单考试和规则窗口共用的无边框对话框外框：第一行是标题栏，第二行为内容，footer 大于 0 时另加底栏。
+        public static Grid DialogFrame(Window window, string title, double width, double height, string eyebrow, string heading, double footer) {
+            window.Title = title;
+            window.Width = width;
+            window.Height = height;
+            window.ResizeMode = ResizeMode.NoResize;
+            window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            window.WindowStyle = WindowStyle.None;
+            window.AllowsTransparency = true;
+            window.Background = Brushes.Transparent;
+            window.ShowInTaskbar = false;
+            window.FontFamily = new FontFamily("Microsoft YaHei UI");
+            SoltanorScrollBarTheme.Install(window.Resources);
+            Border shell = Shell(19);
+            window.Content = shell;
+            Grid root = new Grid();
+            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(104) });
+            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            if (footer > 0) root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(footer) });
+            shell.Child = root;
+            root.Children.Add(HeaderBar(window, eyebrow, heading));
+            window.KeyDown += delegate(object sender, System.Windows.Input.KeyEventArgs e) {
+                if (e.Key == System.Windows.Input.Key.Escape) window.Close();
+            };
+            return root;
+        }
     }
 
     internal sealed class SoltanorArticleWindow : Window {

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 
 namespace QuareVo {
@@ -16,26 +15,7 @@ namespace QuareVo {
             "六、协议更新\n本协议以会玩城登录器和官网公布的最新版本为准。";
 
         public WpfRegistrationAgreement() {
-            Title = "solremex · 注册协议";
-            Width = 620;
-            Height = 560;
-            ResizeMode = ResizeMode.NoResize;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            WindowStyle = WindowStyle.None;
-            AllowsTransparency = true;
-            Background = Brushes.Transparent;
-            ShowInTaskbar = false;
-            FontFamily = new FontFamily("Microsoft YaHei UI");
-            SoltanorScrollBarTheme.Install(Resources);
-
-            Border shell = SoltanorWindowSkin.Shell(19);
-            Content = shell;
-            Grid root = new Grid();
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(104) });
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(72) });
-            shell.Child = root;
-            root.Children.Add(SoltanorWindowSkin.HeaderBar(this, "SOLRORA CITY  /  AGREEMENT", "会玩城 · 注册协议"));
+            Grid root = SoltanorWindowSkin.DialogFrame(this, "solremex · 注册协议", 620, 560, "SOLRORA CITY  /  AGREEMENT", "会玩城 · 注册协议", 72);
 
             Border reader = new Border {
                 Margin = new Thickness(24, 18, 24, 6), Background = SoltanorWindowSkin.Surface,
@@ -61,9 +41,6 @@ namespace QuareVo {
             read.Click += delegate { DialogResult = true; };
             Grid.SetRow(read, 2);
             root.Children.Add(read);
-            KeyDown += delegate(object sender, KeyEventArgs e) {
-                if (e.Key == Key.Escape) Close();
-            };
         }
     }
 }

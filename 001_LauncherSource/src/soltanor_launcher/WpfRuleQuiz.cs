@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 
 namespace QuareVo {
@@ -25,26 +24,7 @@ namespace QuareVo {
         readonly TextBlock result;
 
         public WpfRuleQuiz() {
-            Title = "solremex · 白名单考试";
-            Width = 720;
-            Height = 640;
-            ResizeMode = ResizeMode.NoResize;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            WindowStyle = WindowStyle.None;
-            AllowsTransparency = true;
-            Background = Brushes.Transparent;
-            ShowInTaskbar = false;
-            FontFamily = new FontFamily("Microsoft YaHei UI");
-            SoltanorScrollBarTheme.Install(Resources);
-
-            Border shell = SoltanorWindowSkin.Shell(19);
-            Content = shell;
-            Grid root = new Grid();
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(104) });
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(72) });
-            shell.Child = root;
-            root.Children.Add(SoltanorWindowSkin.HeaderBar(this, "SOLRORA CITY  /  WHITELIST", "白名单考试 · 10 题全对通过"));
+            Grid root = SoltanorWindowSkin.DialogFrame(this, "solremex · 白名单考试", 720, 640, "SOLRORA CITY  /  WHITELIST", "白名单考试 · 10 题全对通过", 72);
 
             StackPanel list = new StackPanel { Margin = new Thickness(26, 14, 22, 14) };
             ScrollViewer scroller = new ScrollViewer {
@@ -79,9 +59,6 @@ namespace QuareVo {
             submit.Click += delegate { Submit(); };
             Grid.SetColumn(submit, 1);
             footer.Children.Add(submit);
-            KeyDown += delegate(object sender, KeyEventArgs e) {
-                if (e.Key == Key.Escape) Close();
-            };
         }
 
         void Submit() {

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 
 namespace QuareVo {
@@ -9,25 +8,7 @@ namespace QuareVo {
         readonly StackPanel page;
 
         public WpfRulesWindow() {
-            Title = "solremex · 服务器规则";
-            Width = 900;
-            Height = 600;
-            ResizeMode = ResizeMode.NoResize;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            WindowStyle = WindowStyle.None;
-            AllowsTransparency = true;
-            Background = Brushes.Transparent;
-            ShowInTaskbar = false;
-            FontFamily = new FontFamily("Microsoft YaHei UI");
-            SoltanorScrollBarTheme.Install(Resources);
-
-            Border shell = SoltanorWindowSkin.Shell(19);
-            Content = shell;
-            Grid root = new Grid();
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(104) });
-            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-            shell.Child = root;
-            root.Children.Add(SoltanorWindowSkin.HeaderBar(this, "SOLRORA CITY  /  SERVER RULES", "会玩城 · 服务器规则"));
+            Grid root = SoltanorWindowSkin.DialogFrame(this, "solremex · 服务器规则", 900, 600, "SOLRORA CITY  /  SERVER RULES", "会玩城 · 服务器规则", 0);
 
             Grid body = new Grid { Margin = new Thickness(22, 18, 22, 22) };
             body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(250) });
@@ -58,9 +39,6 @@ namespace QuareVo {
 
             titles.SelectionChanged += delegate { ShowEntry(titles.SelectedItem as SoltanorRuleEntry); };
             titles.SelectedIndex = 0;
-            KeyDown += delegate(object sender, KeyEventArgs e) {
-                if (e.Key == Key.Escape) Close();
-            };
         }
 
         void ShowEntry(SoltanorRuleEntry entry) {
