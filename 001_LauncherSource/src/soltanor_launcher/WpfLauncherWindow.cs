@@ -227,7 +227,11 @@ namespace QuareVo {
                 UpdateInfo info = OnlineUpdate.TryFetchUpdateInfo();
                 Dispatcher.BeginInvoke(new Action(delegate {
                     updateButton.IsEnabled = true;
-                    if (info == null || OnlineUpdate.CompareVersions(info.LatestVersion, CurrentVersion) <= 0) {
+                    if (info == null) {
+                        SoltanorThemedDialog.Show(this, "暂时无法获取更新信息，请稍后重试", "solremex · 版本更新");
+                        return;
+                    }
+                    if (OnlineUpdate.CompareVersions(info.LatestVersion, CurrentVersion) <= 0) {
                         SoltanorThemedDialog.Show(this, "当前已是最新版本", "solremex · 版本更新");
                         return;
                     }
