@@ -33,6 +33,9 @@ namespace SOLTANOR.Tests
             while (!File.Exists(Path.Combine(Root, "SOLTANOR.slnx"))) Root = Path.GetDirectoryName(Root.TrimEnd('/'));
             Work = Path.Combine(Path.GetTempPath(), "soltanor-tests-" + Guid.NewGuid().ToString("N"));
             ContentDirectory = Path.Combine(Work, "content");
+            // Mono reads LocalApplicationData from XDG_DATA_HOME: the remembered login and network log of this
+            // process and the launchers it starts stay in the work folder, not in the user's own.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Work, "data"));
             Directory.CreateDirectory(ContentDirectory);
             File.WriteAllText(Path.Combine(Work, "backend.settings.json"), "{\"apiPort\":" + ApiPort + ",\"contentDirectory\":\"content\",\"gamePort\":" + GamePort
                 + ",\"peerPorts\":[" + PeerPort + "," + (PeerPort + 1) + "],\"easyTierGamePort\":" + EasyTierGamePort + ",\"networkName\":\"soltanor_test_net\",\"lines\":["
