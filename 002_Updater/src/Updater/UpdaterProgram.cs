@@ -100,7 +100,7 @@ namespace MiriZa
             bottom.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             Grid.SetRow(bottom, 2); grid.Children.Add(bottom);
             var footerNote = Text("会玩城官方更新助手", 12, "#7999C7", false); bottom.Children.Add(footerNote);
-            logButton = MakeButton("查看更新日志", "#24365A"); logButton.Margin = new Thickness(0, 0, 10, 0); logButton.Click += (s, e) => { try { Directory.CreateDirectory(Home); if (!File.Exists(LogPath)) File.WriteAllText(LogPath, "尚无更新日志", Encoding.UTF8); Process.Start(new ProcessStartInfo(LogPath) { UseShellExecute = true }); } catch (Exception ex) { UpdateStage(0, "无法打开日志", ex.Message); } }; Grid.SetColumn(logButton, 1); bottom.Children.Add(logButton);
+            logButton = MakeButton("查看更新日志", "#24365A"); logButton.Margin = new Thickness(0, 0, 10, 0); logButton.Click += (s, e) => { try { Directory.CreateDirectory(Home); if (!File.Exists(LogPath)) File.WriteAllText(LogPath, "尚无更新日志", Encoding.UTF8); Process.Start(new ProcessStartInfo(LogPath) { UseShellExecute = true }); } catch (Exception ex) { MessageBox.Show(this, "无法打开日志：" + ex.Message, "solremex · 更新助手", MessageBoxButton.OK, MessageBoxImage.Warning); } }; Grid.SetColumn(logButton, 1); bottom.Children.Add(logButton);
             closeButton = MakeButton("更新进行中", "#4F5C7C"); closeButton.IsEnabled = false; closeButton.Click += (s, e) => Close(); Grid.SetColumn(closeButton, 2); bottom.Children.Add(closeButton);
             Closing += (s, e) => { if (!canClose) e.Cancel = true; };
             Loaded += (s, e) =>
