@@ -39,12 +39,18 @@ namespace QuareVo.NetworkGuard
                     psi.CreateNoWindow = true;
                     using (Process easyTier = Process.Start(psi))
                     {
-                        using (BinaryWriter writer = new BinaryWriter(pipe, Encoding.UTF8, true)) { writer.Write("READY"); writer.Flush(); }
-                        while (!easyTier.HasExited && IsLauncher(pid, startTicks)) Thread.Sleep(500);
-                        if (!easyTier.HasExited)
+                        try
                         {
-                            easyTier.Kill();
-                            easyTier.WaitForExit(8000);
+                            using (BinaryWriter writer = new BinaryWriter(pipe, Encoding.UTF8, true)) { writer.Write("READY"); writer.Flush(); }
+                            while (!easyTier.HasExited && IsLauncher(pid, startTicks)) Thread.Sleep(500);
+                        }
+                        finally
+                        {
+                            if (!easyTier.HasExited)
+                            {
+                                easyTier.Kill();
+                                easyTier.WaitForExit(8000);
+                            }
                         }
                     }
                 }
