@@ -90,6 +90,13 @@ namespace QuareVo
             catch { return false; }
         }
 
+        private static bool EasyTierCoreRunning()
+        {
+            Process[] cores = Process.GetProcessesByName("easytier-core");
+            foreach (Process core in cores) core.Dispose();
+            return cores.Length > 0;
+        }
+
         private static Peer MakePeer(string name, string url)
         {
             Uri uri;
@@ -270,12 +277,12 @@ namespace QuareVo
             string executable = SoltanorEasyTierPackage.EnsureInstalled(status);
             if (Reachable(endpoint, 1600))
             {
-                if (Process.GetProcessesByName("easytier-core").Length > 0 && !guardStartedForThisLauncher)
+                if (EasyTierCoreRunning() && !guardStartedForThisLauncher)
                     throw new SoltanorExistingEasyTierException("检测到未由本次星港登录器托管的 EasyTier 连接。为了确保关闭登录器即断开组网，请先关闭旧 EasyTier 实例，再从星港重新连接（不会结束其他软件组网）。");
                 if (useXiAn && !VerifyXiAnGameRoute(executable)) throw new InvalidOperationException("已选择西安电信VIP通道，但现有 EasyTier 并未经过西安，请重新建立连接。");
                 return;
             }
-            if (Process.GetProcessesByName("easytier-core").Length > 0)
+            if (EasyTierCoreRunning())
             {
                 // 玩家可能刚恢复网络，或当前服务器确实离线。先等候一次当前组网，不重复启动节点或创建多张虚拟网卡。
                 for (int attempt = 0; attempt < 14; attempt++)
@@ -339,7 +346,7 @@ namespace QuareVo
                 psi.UseShellExecute = true;
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
                 if (status != null) status("请求 Windows 管理员权限，创建随登录器退出的星港组网...");
-                try { Process.Start(psi); } catch (Win32Exception ex) { throw new InvalidOperationException("EasyTier 需要 Windows 管理员确认，或守护组件启动失败：" + ex.Message); }
+                try { using (Process.Start(psi)) { } } catch (Win32Exception ex) { throw new InvalidOperationException("EasyTier 需要 Windows 管理员确认，或守护组件启动失败：" + ex.Message); }
                 // EasyTier 仅把 guard 的 stdout 当日志，不能回传控制信息。这里用私有管道握手；
                 // 只有 EasyTier 已启动并建立受登录器监控的自动清理观察者后才继续。
                 IAsyncResult waitingForGuard = pipe.BeginWaitForConnection(null, null);

@@ -28,6 +28,7 @@ namespace QuareVo
         private readonly RichTextBox document = new RichTextBox();
         private readonly Label sectionTitle = new Label();
         private readonly Label counter = new Label();
+        private readonly Dictionary<String, Font> documentFonts = new Dictionary<String, Font>();
         private readonly Color baseColor = Color.FromArgb(8, 15, 34);
         private readonly Color surface = Color.FromArgb(19, 30, 59);
         private readonly Color cyan = Color.FromArgb(104, 217, 255);
@@ -258,7 +259,10 @@ namespace QuareVo
         private void Append(String value, Color color, Boolean bold, Single fontSize)
         {
             document.SelectionStart = document.TextLength; document.SelectionLength = 0;
-            document.SelectionColor = color; document.SelectionFont = new Font("Microsoft YaHei UI", fontSize, bold ? FontStyle.Bold : FontStyle.Regular);
+            String fontKey = fontSize.ToString() + (bold ? "B" : "R");
+            Font font;
+            if (!documentFonts.TryGetValue(fontKey, out font)) { font = new Font("Microsoft YaHei UI", fontSize, bold ? FontStyle.Bold : FontStyle.Regular); documentFonts[fontKey] = font; }
+            document.SelectionColor = color; document.SelectionFont = font;
             document.AppendText(value);
         }
 

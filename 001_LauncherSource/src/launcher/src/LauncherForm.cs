@@ -279,7 +279,7 @@ namespace QuareVo
             {
                 string path = Path.Combine(Store.AppDirectory, relativePath ?? "");
                 if (!File.Exists(path)) return null;
-                using (MemoryStream stream = new MemoryStream(File.ReadAllBytes(path))) return new Bitmap(Image.FromStream(stream));
+                using (MemoryStream stream = new MemoryStream(File.ReadAllBytes(path))) using (Image image = Image.FromStream(stream)) return new Bitmap(image);
             }
             catch
             {
