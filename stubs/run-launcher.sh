@@ -7,7 +7,7 @@
 set -euo pipefail
 
 repo="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
-out="$(cd "${1:-$repo/001_LauncherSource/bin/Debug/net48}" && pwd)"
+out="$(cd "${1:-$repo/SOLTANORLauncher/bin/Debug/net48}" && pwd)"
 shift $(( $# > 0 ? 1 : 0 ))
 stubs="$repo/build/stubs"
 backend="$repo/stubs/backend/bin/Debug/net48/SOLTANORBackendStub.exe"
