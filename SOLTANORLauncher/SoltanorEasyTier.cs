@@ -268,8 +268,8 @@ namespace QuareVo
             // 线路由后台账号资料决定，不能依赖玩家“手动选节点”。普通账号不会走这个指定分支；
             // 指定西安的账号建立隧道后仍会在上线前确认 route 里存在星港专属下一跳，而不是仅靠节点配置。
             bool useXiAn = UseXiAnForThisAccount(config);
-            string xianMode = useXiAn ? "xian_relay" : "p2p";
-            if (guardStartedForThisLauncher && guardNetworkMode != "" && !string.Equals(guardNetworkMode, xianMode, StringComparison.Ordinal))
+            string networkMode = useXiAn ? "xian_relay" : "p2p";
+            if (guardStartedForThisLauncher && guardNetworkMode != "" && !string.Equals(guardNetworkMode, networkMode, StringComparison.Ordinal))
                 throw new SoltanorExistingEasyTierException("已选择" + (useXiAn ? "西安电信VIP通道" : "普通P2P") + "。线路切换需要重新建立 EasyTier 连接；请在退出 FiveM 后确认重启星港托管的组网。只有新连接才会采用所选线路。");
             if (useXiAn && !string.Equals(GetString(config, "networkName"), XiAnNetworkName, StringComparison.Ordinal) || useXiAn && !string.Equals(endpoint, XiAnGameEndpoint, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("该账号已指定西安中转，但网络名称或 FiveM 目标与专属节点配置不一致。");
@@ -355,7 +355,7 @@ namespace QuareVo
                 using (BinaryWriter writer = new BinaryWriter(pipe, Encoding.UTF8, true)) { writer.Write(args.ToString()); writer.Flush(); }
                 Task<string> handshake = Task<string>.Factory.StartNew(delegate() { using (BinaryReader reader = new BinaryReader(pipe, Encoding.UTF8, true)) return reader.ReadString(); });
                 if (!handshake.Wait(15000) || handshake.Result != "READY") throw new InvalidOperationException("EasyTier 守护组件未确认组网已受控，未继续连接。");
-                guardStartedForThisLauncher = true; guardNetworkMode = xianMode;
+                guardStartedForThisLauncher = true; guardNetworkMode = networkMode;
             }
             if (status != null) status(useXiAn ? "正在等待西安中转的双跳路由确认..." : "EasyTier 已启动，正在检测服务器 FiveM TCP 端口...");
             // 西安节点使用两跳中转，组网初始化比直连慢；只有确认确实由西安账号指定进入该路径后才延长等待。
@@ -396,10 +396,10 @@ namespace QuareVo
                     if (cliProcess.ExitCode != 0 || !outputTask.Wait(1500)) return false;
                     foreach (string rawLine in outputTask.Result.Split('\n'))
                     {
-                        string[] c = rawLine.Split('|');
+                        string[] columns = rawLine.Split('|');
                         // 目标行须带预期标识、专属下一跳，且 path_len=2。
-                        if (c.Length >= 9 && c[1].Trim().StartsWith("10.144.144.1/", StringComparison.Ordinal))
-                            return string.Equals(c[2].Trim(), "CGGAW", StringComparison.OrdinalIgnoreCase) && string.Equals(c[5].Trim(), "SOLTANOR-XIAN-RELAY", StringComparison.OrdinalIgnoreCase) && string.Equals(c[7].Trim(), "2", StringComparison.Ordinal);
+                        if (columns.Length >= 9 && columns[1].Trim().StartsWith("10.144.144.1/", StringComparison.Ordinal))
+                            return string.Equals(columns[2].Trim(), "CGGAW", StringComparison.OrdinalIgnoreCase) && string.Equals(columns[5].Trim(), "SOLTANOR-XIAN-RELAY", StringComparison.OrdinalIgnoreCase) && string.Equals(columns[7].Trim(), "2", StringComparison.Ordinal);
                     }
                 }
             }

@@ -57,10 +57,10 @@ namespace QuareVo {
             Button back = SoltanorWindowSkin.MakeButton("返回", false);
             back.Width = 100;
             back.HorizontalAlignment = HorizontalAlignment.Left;
-            back.Click += (param0, param1) => Close();
+            back.Click += (sender, e) => Close();
             actions.Children.Add(back);
             Button signOut = SoltanorWindowSkin.MakeButton("退出当前账号", true);
-            signOut.Click += (param0, param1) => {
+            signOut.Click += (sender, e) => {
                 SignOutRequested = true;
                 Close();
             };

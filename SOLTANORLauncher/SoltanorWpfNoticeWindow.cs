@@ -16,8 +16,8 @@ namespace QuareVo {
       ShowInTaskbar = false;
 
       var border = new System.Windows.Controls.Border {
-        CornerRadius=new CornerRadius(18), Background=B("#111C37"),
-        BorderBrush=B("#435D95"), BorderThickness=new Thickness(1)
+        CornerRadius=new CornerRadius(18), Background=ColorBrush("#111C37"),
+        BorderBrush=ColorBrush("#435D95"), BorderThickness=new Thickness(1)
       };
       Content = border;
       var root = new System.Windows.Controls.Grid();
@@ -27,7 +27,7 @@ namespace QuareVo {
       border.Child = root;
 
       var header = new System.Windows.Controls.Border {
-        Background=B("#1D305A"), CornerRadius=new CornerRadius(18,18,0,0)
+        Background=ColorBrush("#1D305A"), CornerRadius=new CornerRadius(18,18,0,0)
       };
       header.MouseLeftButtonDown += delegate(object sender, MouseButtonEventArgs e){ try{ DragMove(); }catch{} };
       System.Windows.Controls.Grid.SetRow(header,0);
@@ -42,10 +42,10 @@ namespace QuareVo {
       System.Windows.Controls.Grid.SetRow(scroll,1);
       root.Children.Add(scroll);
       scroll.Content = new System.Windows.Controls.TextBlock {
-        Text=string.IsNullOrWhiteSpace(body)?"暂无公告":body, Foreground=B("#D5E4FF"), FontSize=14, TextWrapping=TextWrapping.Wrap, LineHeight=27
+        Text=string.IsNullOrWhiteSpace(body)?"暂无公告":body, Foreground=ColorBrush("#D5E4FF"), FontSize=14, TextWrapping=TextWrapping.Wrap, LineHeight=27
       };
 
-      var close = WpfLoginWindow.MakeButton("知道了", B("#515FCC"), System.Windows.Media.Brushes.White, true);
+      var close = WpfLoginWindow.MakeButton("知道了", ColorBrush("#515FCC"), System.Windows.Media.Brushes.White, true);
       close.Width=122; close.Height=40;
       close.HorizontalAlignment=System.Windows.HorizontalAlignment.Right;
       close.Margin=new Thickness(0,10,22,15);
@@ -54,6 +54,6 @@ namespace QuareVo {
       root.Children.Add(close);
     }
 
-    static System.Windows.Media.Brush B(string value) { return (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(value); }
+    static System.Windows.Media.Brush ColorBrush(string value) { return (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(value); }
   }
 }

@@ -37,8 +37,8 @@ namespace QuareVo {
       Background = System.Windows.Media.Brushes.Transparent;
       ShowInTaskbar = false;
       var border = new System.Windows.Controls.Border {
-        CornerRadius=new CornerRadius(18), Background=B("#111D39"),
-        BorderBrush=B("#425E9A"), BorderThickness=new Thickness(1)
+        CornerRadius=new CornerRadius(18), Background=ColorBrush("#111D39"),
+        BorderBrush=ColorBrush("#425E9A"), BorderThickness=new Thickness(1)
       };
       Content = border;
       var root = new System.Windows.Controls.Grid();
@@ -47,7 +47,7 @@ namespace QuareVo {
       root.RowDefinitions.Add(new System.Windows.Controls.RowDefinition{Height=new GridLength(80)});
       border.Child = root;
       var header = new System.Windows.Controls.Border {
-        Background=B("#1F315C"), CornerRadius=new CornerRadius(18,18,0,0)
+        Background=ColorBrush("#1F315C"), CornerRadius=new CornerRadius(18,18,0,0)
       };
       header.MouseLeftButtonDown += delegate(object sender,
         MouseButtonEventArgs e){ try{ DragMove(); }catch{} };
@@ -58,7 +58,7 @@ namespace QuareVo {
       top.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width=new GridLength(44) });
       header.Child = top;
       top.Children.Add(Txt("SOLRORA CITY  /  新版本 "+info.Version,18,System.Windows.Media.Brushes.White,true));
-      var close=Button("×",B("#293F72"));
+      var close=MakeButton("×",ColorBrush("#293F72"));
       close.Width=34; close.Height=32;
       close.Click += delegate { Close(); };
       System.Windows.Controls.Grid.SetColumn(close,1); top.Children.Add(close);
@@ -69,32 +69,32 @@ namespace QuareVo {
       System.Windows.Controls.Grid.SetRow(panel,1);
       root.Children.Add(panel);
       panel.Children.Add(Txt(required?"此版本需要更新后才能继续进入游戏。":"发现新版本，建议下载并安装。",
-        14,required?B("#FFD6AB"):B("#85DFFF"),true));
+        14,required?ColorBrush("#FFD6AB"):ColorBrush("#85DFFF"),true));
       var version=Txt("当前版本：3.2.1   /   最新版本："+info.Version,12,
-        B("#B9C9E9"),false);
+        ColorBrush("#B9C9E9"),false);
       version.Margin=new Thickness(0,10,0,12);
       panel.Children.Add(version);
-      panel.Children.Add(Txt("更新内容",13,B("#E8F2FF"),true));
+      panel.Children.Add(Txt("更新内容",13,ColorBrush("#E8F2FF"),true));
       var notesBox=new System.Windows.Controls.ScrollViewer {
         Height=84, Margin=new Thickness(0,8,0,4),
         VerticalScrollBarVisibility=System.Windows.Controls.ScrollBarVisibility.Auto
       };
       var notes=Txt(string.IsNullOrWhiteSpace(info.Notes) ? "本次版本更新及优化。" : info.Notes,
-        13,B("#B8C9EB"),false);
+        13,ColorBrush("#B8C9EB"),false);
       notes.TextWrapping=TextWrapping.Wrap;
       notesBox.Content=notes;
       panel.Children.Add(notesBox);
       state=Txt("点击更新后将自动下载、校验、安装并重启登录器；无需寻找文件或手动解压。",
-        12,B("#A5BBDE"),false);
+        12,ColorBrush("#A5BBDE"),false);
       state.TextWrapping=TextWrapping.Wrap;
       panel.Children.Add(state);
       progressBar = new System.Windows.Controls.ProgressBar {
         Height=8, Minimum=0, Maximum=100, Value=0,
         Visibility=Visibility.Collapsed, Margin=new Thickness(0,10,0,4),
-        Foreground=B("#72D5FA"), Background=B("#2B3C65")
+        Foreground=ColorBrush("#72D5FA"), Background=ColorBrush("#2B3C65")
       };
       panel.Children.Add(progressBar);
-      transferInfo = Txt("", 11, B("#A5BBDE"), false);
+      transferInfo = Txt("", 11, ColorBrush("#A5BBDE"), false);
       transferInfo.Visibility = Visibility.Collapsed;
       transferInfo.TextWrapping = TextWrapping.Wrap;
       panel.Children.Add(transferInfo);
@@ -107,17 +107,17 @@ namespace QuareVo {
       bottom.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width=new GridLength(190) });
       System.Windows.Controls.Grid.SetRow(bottom,2);
       root.Children.Add(bottom);
-      var later=Button(required?"关闭窗口":"稍后再说",B("#2A3C63"));
+      var later=MakeButton(required?"关闭窗口":"稍后再说",ColorBrush("#2A3C63"));
       later.Click += delegate { Close(); };
       System.Windows.Controls.Grid.SetColumn(later,1);
       bottom.Children.Add(later);
-      download=Button("一键更新并安装",B("#5864DF"));
+      download=MakeButton("一键更新并安装",ColorBrush("#5864DF"));
       download.Margin=new Thickness(10,0,0,0);
       download.Click += delegate { if (verifiedPath != null) BeginInstall(); else BeginDownload(); };
       System.Windows.Controls.Grid.SetColumn(download,2);
       bottom.Children.Add(download);
     }
-    static Brush B(string value) {
+    static Brush ColorBrush(string value) {
       return (Brush)new BrushConverter().ConvertFromString(value);
     }
     static TextBlock Txt(string text,double size,Brush fg,bool bold) {
@@ -128,7 +128,7 @@ namespace QuareVo {
         TextWrapping=TextWrapping.Wrap
       };
     }
-    static Button Button(string text,Brush bg) {
+    static Button MakeButton(string text,Brush bg) {
       return WpfLoginWindow.MakeButton(text,bg,System.Windows.Media.Brushes.White,false);
     }
     void BeginDownload() {
@@ -136,14 +136,14 @@ namespace QuareVo {
       string helperSource = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SOLTANORUpdater.exe");
       if (!File.Exists(helperSource)) {
         state.Text = "当前登录器缺少自动更新助手。请从官网安装一次新客户端，之后即可一键自动更新。";
-        state.Foreground = B("#FFC4CB");
+        state.Foreground = ColorBrush("#FFC4CB");
         return;
       }
       downloading = true;
       verifiedPath = null;
       download.IsEnabled = false;
       state.Text = "正在连接下载服务器…";
-      state.Foreground = B("#A5BBDE");
+      state.Foreground = ColorBrush("#A5BBDE");
       progressBar.Visibility = Visibility.Visible;
       progressBar.IsIndeterminate = true;
       progressBar.Value = 0;
@@ -188,13 +188,13 @@ namespace QuareVo {
               verifiedPath = result;
               progressBar.Value = 100;
               state.Text = "SHA256 校验成功，正在启动自动安装助手…";
-              state.Foreground = B("#83F0C2");
+              state.Foreground = ColorBrush("#83F0C2");
               transferInfo.Text = "安装包：" + Path.GetFileName(result);
               download.Content = "正在安装…";
               BeginInstall();
             } else {
               state.Text = "下载失败：" + error;
-              state.Foreground = B("#FFC4CB");
+              state.Foreground = ColorBrush("#FFC4CB");
               transferInfo.Text = "详细日志：%LOCALAPPDATA%\\IxmeRa\\Updates\\update-download.log";
               download.Content = "重试下载";
             }
@@ -328,7 +328,7 @@ namespace QuareVo {
       } catch (Exception ex) {
         LogUpdate("自动安装助手启动失败：" + ex);
         state.Text = "自动安装未启动：" + ex.Message + "。可以点击下方按钮重试。";
-        state.Foreground = B("#FFC4CB");
+        state.Foreground = ColorBrush("#FFC4CB");
         download.Content = "重试自动安装";
         download.IsEnabled = true;
       }

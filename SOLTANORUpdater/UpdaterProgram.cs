@@ -59,7 +59,7 @@ namespace MiriZa
             FontFamily = new FontFamily("Microsoft YaHei UI");
             ShowInTaskbar = true;
 
-            var root = new Border { CornerRadius = new CornerRadius(20), Background = B("#0D1730"), BorderBrush = B("#4F67AB"), BorderThickness = new Thickness(1), Effect = new DropShadowEffect { Color = Colors.Black, Opacity = .40, BlurRadius = 20, ShadowDepth = 4 } };
+            var root = new Border { CornerRadius = new CornerRadius(20), Background = ColorBrush("#0D1730"), BorderBrush = ColorBrush("#4F67AB"), BorderThickness = new Thickness(1), Effect = new DropShadowEffect { Color = Colors.Black, Opacity = .40, BlurRadius = 20, ShadowDepth = 4 } };
             Content = root;
             var grid = new Grid(); grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(94) }); grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(76) }); root.Child = grid;
             var header = new Border { CornerRadius = new CornerRadius(20, 20, 0, 0), Background = new LinearGradientBrush((Color)ColorConverter.ConvertFromString("#203960"), (Color)ColorConverter.ConvertFromString("#292754"), 0) };
@@ -71,7 +71,7 @@ namespace MiriZa
             var heading = Text("正在升级会玩城", 22, "#F3F7FF", true); heading.Margin = new Thickness(0, 5, 0, 0);
             title.Children.Add(heading);
             headerGrid.Children.Add(title);
-            var badge = new Border { CornerRadius = new CornerRadius(13), Background = B("#334B78"), Padding = new Thickness(12, 7, 12, 7), VerticalAlignment = VerticalAlignment.Center };
+            var badge = new Border { CornerRadius = new CornerRadius(13), Background = ColorBrush("#334B78"), Padding = new Thickness(12, 7, 12, 7), VerticalAlignment = VerticalAlignment.Center };
             badge.Child = Text("安全安装", 12, "#D5EEFF", true); Grid.SetColumn(badge, 1); headerGrid.Children.Add(badge);
             var progress = new StackPanel { Margin = new Thickness(28, 22, 28, 0) }; Grid.SetRow(progress, 1); grid.Children.Add(progress);
             stageCaption = Text("安装流程  ·  第 1 / 4 步", 12, "#93B5E8", true); progress.Children.Add(stageCaption);
@@ -80,7 +80,7 @@ namespace MiriZa
             var names = new[] { "验证安装包", "关闭旧程序", "安装新版本", "启动会玩城" };
             for (int i = 0; i < 4; i++)
             {
-                var card = new Border { CornerRadius = new CornerRadius(10), Background = B("#1C2B4A"), BorderBrush = B("#344B77"), BorderThickness = new Thickness(1), Margin = new Thickness(i == 0 ? 0 : 4, 0, i == 3 ? 0 : 4, 0), Padding = new Thickness(9, 12, 9, 12) };
+                var card = new Border { CornerRadius = new CornerRadius(10), Background = ColorBrush("#1C2B4A"), BorderBrush = ColorBrush("#344B77"), BorderThickness = new Thickness(1), Margin = new Thickness(i == 0 ? 0 : 4, 0, i == 3 ? 0 : 4, 0), Padding = new Thickness(9, 12, 9, 12) };
                 var panel = new StackPanel { Orientation = Orientation.Vertical };
                 panel.Children.Add(Text("0" + (i + 1).ToString(), 12, "#7FD7F2", true));
                 var nameText = Text(names[i], 12, "#C3D2ED", true); nameText.Margin = new Thickness(0, 5, 0, 0);
@@ -89,7 +89,7 @@ namespace MiriZa
                 Grid.SetColumn(card, i); stages.Children.Add(card);
             }
             progress.Children.Add(stages);
-            var statusPanel = new Border { Background = B("#162747"), CornerRadius = new CornerRadius(12), BorderBrush = B("#34517B"), BorderThickness = new Thickness(1), Padding = new Thickness(18, 15, 18, 15) };
+            var statusPanel = new Border { Background = ColorBrush("#162747"), CornerRadius = new CornerRadius(12), BorderBrush = ColorBrush("#34517B"), BorderThickness = new Thickness(1), Padding = new Thickness(18, 15, 18, 15) };
             var status = new StackPanel(); state = Text("准备验证安装文件…", 15, "#8DE6FF", true); details = Text("更新过程中不需要手动解压、寻找或替换文件。", 12, "#ACC3E5", false); details.Margin = new Thickness(0, 8, 0, 0);
             status.Children.Add(state); status.Children.Add(details); statusPanel.Child = status; progress.Children.Add(statusPanel);
             var hint = Text("安装完成后会自动启动会玩城；出错时此窗口会保留错误信息。", 11, "#90A4CC", false); hint.Margin = new Thickness(0, 12, 0, 0); progress.Children.Add(hint);
@@ -118,9 +118,9 @@ namespace MiriZa
             {
                 bool active = i == selected;
                 bool finished = i < selected;
-                stageCards[i].Background = B(active ? "#2A4170" : finished ? "#1A384A" : "#1C2B4A");
-                stageCards[i].BorderBrush = B(active ? "#6A83F9" : finished ? "#3E8D8D" : "#344B77");
-                stageNames[i].Foreground = B(active ? "#FFFFFF" : finished ? "#9BE5D4" : "#B2C3DF");
+                stageCards[i].Background = ColorBrush(active ? "#2A4170" : finished ? "#1A384A" : "#1C2B4A");
+                stageCards[i].BorderBrush = ColorBrush(active ? "#6A83F9" : finished ? "#3E8D8D" : "#344B77");
+                stageNames[i].Foreground = ColorBrush(active ? "#FFFFFF" : finished ? "#9BE5D4" : "#B2C3DF");
             }
         }
 
@@ -129,8 +129,8 @@ namespace MiriZa
             try { Dispatcher.BeginInvoke((Action)(delegate {
                 if (!IsLoaded) return;
                 if (success) SetStage(3);
-                state.Text = message; state.Foreground = B(success ? "#91F5CA" : "#FFB9C7"); details.Text = more; canClose = true;
-                closeButton.IsEnabled = true; closeButton.Content = "关闭"; closeButton.Background = B("#5664DB");
+                state.Text = message; state.Foreground = ColorBrush(success ? "#91F5CA" : "#FFB9C7"); details.Text = more; canClose = true;
+                closeButton.IsEnabled = true; closeButton.Content = "关闭"; closeButton.Background = ColorBrush("#5664DB");
             })); } catch { }
         }
 
@@ -138,7 +138,7 @@ namespace MiriZa
         {
             try { Dispatcher.BeginInvoke((Action)(delegate {
                 if (!IsLoaded) return;
-                SetStage(current); state.Text = message; state.Foreground = B("#8DE6FF"); details.Text = more;
+                SetStage(current); state.Text = message; state.Foreground = ColorBrush("#8DE6FF"); details.Text = more;
             })); } catch { }
         }
 
@@ -250,16 +250,16 @@ namespace MiriZa
             }
         }
 
-        private static Brush B(string hex) { return (Brush)new BrushConverter().ConvertFromString(hex); }
+        private static Brush ColorBrush(string hex) { return (Brush)new BrushConverter().ConvertFromString(hex); }
 
         private static TextBlock Text(string text, double size, string color, bool bold)
         {
-            return new TextBlock { Text = text, FontSize = size, Foreground = B(color), FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+            return new TextBlock { Text = text, FontSize = size, Foreground = ColorBrush(color), FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
         }
 
         private static Button MakeButton(string label, string background)
         {
-            var button = new Button { Content = label, Height = 40, MinWidth = 108, Background = B(background), Foreground = Brushes.White, FontSize = 13, FontWeight = FontWeights.SemiBold, BorderThickness = new Thickness(0), Cursor = Cursors.Hand, Padding = new Thickness(18, 0, 18, 0) };
+            var button = new Button { Content = label, Height = 40, MinWidth = 108, Background = ColorBrush(background), Foreground = Brushes.White, FontSize = 13, FontWeight = FontWeights.SemiBold, BorderThickness = new Thickness(0), Cursor = Cursors.Hand, Padding = new Thickness(18, 0, 18, 0) };
             var template = new ControlTemplate(typeof(Button));
             var border = new FrameworkElementFactory(typeof(Border));
             border.SetValue(Border.CornerRadiusProperty, new CornerRadius(10));
