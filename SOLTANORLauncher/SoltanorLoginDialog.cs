@@ -168,7 +168,7 @@ namespace QuareVo
             note.ForeColor = textMuted;
             AcceptButton = isRegister ? registerButton : loginButton;
             passwordConfirm.Clear();
-            if (isRegister) username.Focus(); else username.Focus();
+            username.Focus();
         }
 
         private Label AddLabel(string value,int x,int y,int width) { var l=new Label{Text=value,Location=new Point(x,y),Size=new Size(width,23),ForeColor=textMuted,BackColor=Color.Transparent,Font=new Font("Microsoft YaHei UI",9F)}; Controls.Add(l); return l; }

@@ -193,12 +193,10 @@ namespace QuareVo {
             footer.Child = footerPanel;
             TextBlock source = SoltanorWindowSkin.Text("会玩城官方公告  ·  内容由服务器后台同步", 11, SoltanorWindowSkin.Subtle, false);
             source.VerticalAlignment = VerticalAlignment.Center;
-            footerPanel.Children.Add(source);
             Button closeButton = SoltanorWindowSkin.MakeButton("关闭公告", true);
             closeButton.Width = 124;
             closeButton.Click += delegate { Close(); };
             DockPanel.SetDock(closeButton, Dock.Right);
-            footerPanel.Children.Remove(source);
             footerPanel.Children.Add(closeButton);
             footerPanel.Children.Add(source);
             KeyDown += delegate(object sender, System.Windows.Input.KeyEventArgs e) {

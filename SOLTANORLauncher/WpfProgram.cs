@@ -35,8 +35,7 @@ namespace QuareVo
                     while (authSession == null)
                     {
                         var login = new WpfLoginWindow(api, true);
-                        var dialogResult = login.ShowDialog();
-                        if (!dialogResult.GetValueOrDefault() || login.Session == null) return;
+                        if (login.ShowDialog() != true || login.Session == null) return;
                         try
                         {
                             api.CheckLogin(login.Session);
