@@ -609,8 +609,8 @@ namespace QuareVo
                 return true;
             }
 
-            bool hasNewVersion = CompareVersions(info.LatestVersion, "3.2.1") > 0;
-            bool belowMinimum = !string.IsNullOrWhiteSpace(info.MinimumVersion) && CompareVersions("3.2.1", info.MinimumVersion) < 0;
+            bool hasNewVersion = CompareVersions(info.LatestVersion, LauncherInfo.CurrentVersion) > 0;
+            bool belowMinimum = !string.IsNullOrWhiteSpace(info.MinimumVersion) && CompareVersions(LauncherInfo.CurrentVersion, info.MinimumVersion) < 0;
             bool required = belowMinimum || (info.ForceUpdate && hasNewVersion);
 
             if (!hasNewVersion && !required)

@@ -7,7 +7,6 @@ using System.Windows.Media;
 namespace QuareVo {
     // WPF main window: server page, account, route, node latency, update, join, rules and links.
     internal sealed class WpfLauncherWindow : Window {
-        const string CurrentVersion = "3.2.1";
         readonly LauncherConfig config;
         readonly SoltanorApi api;
         SoltanorSession session;
@@ -231,7 +230,7 @@ namespace QuareVo {
                         SoltanorThemedDialog.Show(this, "暂时无法获取更新信息，请稍后重试", "solremex · 版本更新");
                         return;
                     }
-                    if (OnlineUpdate.CompareVersions(info.LatestVersion, CurrentVersion) <= 0) {
+                    if (OnlineUpdate.CompareVersions(info.LatestVersion, LauncherInfo.CurrentVersion) <= 0) {
                         SoltanorThemedDialog.Show(this, "当前已是最新版本", "solremex · 版本更新");
                         return;
                     }
